@@ -4,7 +4,7 @@ using System.Management.Automation;
 
 namespace Enterprise.Automation
 {
-	[Cmdlet(VerbsCommon.Check, "SqlAccess")]
+	[Cmdlet("Check", "SqlAccess")]
 	public class CheckSqlAccessCommand : CommandBase
 	{
 		[Parameter(Mandatory = true)]

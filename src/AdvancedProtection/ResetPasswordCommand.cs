@@ -7,7 +7,7 @@ namespace Enterprise.Automation.AdvancedProtection
     /// Clears the stored hash and switches password protection off, which needs the current
     /// password.
     /// </summary>
-    [Cmdlet(VerbsData.Reset, "Password")]
+    [Cmdlet(VerbsCommon.Reset, "Password")]
     public class ResetPasswordCommand : AdvancedSecurityUsingCommandBase
     {
         protected override void ProcessAdvancedProtection()

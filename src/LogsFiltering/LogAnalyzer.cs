@@ -137,7 +137,7 @@ namespace Enterprise.Automation.LogsFiltering
 
         private IEnumerable<LogEntry> FilterLogFile(string file)
         {
-            OnFileProcessing("Processing " + file);
+            OnFileProcessing(file);
             // The .zip check ignores case. Every other source is read as plain text through Read.
             return Path.GetExtension(file).EqualsIgnoreCase(".zip") ? FilterZipArchive(file) : FilterEntries(Read(file), file);
         }

@@ -1,0 +1,8 @@
+using Enterprise.Common;
+
+namespace Enterprise.Configuration.Logging
+{
+    public sealed class EmptyConfigurationLogger : EmptyComponentLogger
+    {
+    }
+}

@@ -1,0 +1,7 @@
+namespace Enterprise.Configuration.Transport
+{
+	public interface IComplianceInformationProvider
+	{
+		string GetCompliancePackageVersion();
+	}
+}
