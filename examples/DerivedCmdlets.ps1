@@ -58,3 +58,4 @@ catch
 {
     "Pipe check failed: " + $_.Exception.Message.Split("`n")[0]
 }
+Remove-Item $log

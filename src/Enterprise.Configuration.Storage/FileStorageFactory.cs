@@ -53,19 +53,17 @@ namespace Enterprise.Configuration.Storage
 
         public ISubsetStorage Create(Type subsetType, string storageName)
         {
-            return new FileSubsetStorage(_folder, Path.Combine(_folder, storageName), subsetType, _parameters);
+            return new FileSubsetStorage(Path.Combine(_folder, storageName), subsetType, _parameters);
         }
 
         private sealed class FileSubsetStorage : ISubsetStorage
         {
-            private readonly string _folder;
             private readonly string _path;
             private readonly Type _subsetType;
             private readonly SerializableConfigurationStorageFactoryParameters _parameters;
 
-            public FileSubsetStorage(string folder, string path, Type subsetType, SerializableConfigurationStorageFactoryParameters parameters)
+            public FileSubsetStorage(string path, Type subsetType, SerializableConfigurationStorageFactoryParameters parameters)
             {
-                _folder = folder;
                 _path = path;
                 _subsetType = subsetType;
                 _parameters = parameters;
@@ -83,7 +81,7 @@ namespace Enterprise.Configuration.Storage
 
             public void Write(object subset)
             {
-                Directory.CreateDirectory(_folder);
+                Directory.CreateDirectory(Path.GetDirectoryName(_path));
                 var data = _parameters.SerializerProvider.Serialize(_subsetType, subset);
                 File.WriteAllBytes(_path, _parameters.CodecProvider.Transparent.Encode(data));
                 _parameters.ConfigurationLogger.Write(EventSeverity.Comment, "Written " + _path);
