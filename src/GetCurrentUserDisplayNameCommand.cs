@@ -19,9 +19,9 @@ namespace Enterprise.Automation
 				// The user name is inserted into the LDAP filter unescaped.
 				var queryResult = ActiveDirectoryHelper.QueryInCurrentDomain(directoryEntryFactory, resolver, string.Concat("(&(objectClass=user)(SAMAccountName=", Environment.UserName, "))"), new string[] {"displayName"});
 				
-				// Single throws if the query finds zero or several accounts for this name.
-				var displayName = queryResult.Items.Single().GetDisplayOrCommonName();
-				// Falls back to the logon name when the display name is empty.
+				// A local logon has no account in the domain; SingleOrDefault throws only if several have this name.
+				var displayName = queryResult.Items.SingleOrDefault()?.GetDisplayOrCommonName();
+				// Falls back to the logon name when there is no account or its display name is empty.
 				WriteObject(string.IsNullOrEmpty(displayName) ? Environment.UserName : displayName);
 			}
 			else

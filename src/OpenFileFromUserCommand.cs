@@ -38,7 +38,7 @@ namespace Enterprise.Automation
 		{
 			var credentials = Credentials.CreateActiveDirectoryAccessCredentials(new NetworkCredential(UserName, Password, Domain));
 			// Starts the file under the given user and returns without waiting for the process.
-			Impersonator.ExecuteWithImpersonationIfNeeded(() => System.Diagnostics.Process.Start(FilePath, Arguments), credentials, new ResourceProviderLoopback(), false);
+			Impersonator.ExecuteWithImpersonationIfNeeded(() => System.Diagnostics.Process.Start(FilePath, Arguments)?.Dispose(), credentials, new ResourceProviderLoopback(), false);
 		}
 	}
 }

@@ -94,6 +94,9 @@ namespace Enterprise.Automation.Tests
 
 			var lines = _session.Run("Get-TestServiceLog -Path $args[0] -SingleLine -Severity Error", path).Output;
 			Assert.Equal(new[] {"2026-12-13 10:00:01.000\tctxB\t7\tError\tScanner\tFailed item"}, lines);
+
+			var unterminated = WriteLog("unterminated.log", Line("10:00:04", "ctxA", "Info", "Core", "Last entry").TrimEnd('\n'));
+			Assert.Equal(new[] {"Last entry"}, Bodies("-Path $args[0]", unterminated));
 		}
 
 		[Fact]
@@ -107,6 +110,9 @@ namespace Enterprise.Automation.Tests
 
 			var unique = _session.Run("Get-TestServiceLog -Path $args[0] -UniqueBody -Merge -OutObjects | ForEach-Object { $_.Body.Trim() + '=' + $_.Count }", _folder).Output;
 			Assert.Equal(new[] {"Job 1 done=3", "Idle=1"}, unique);
+
+			var contexts = WriteLog("contexts.txt", Line("10:00:00", "ctxB", "Info", "Core", "Job 5 done") + Line("10:00:01", "ctxA", "Info", "Core", "Job 6 done"));
+			Assert.Equal(new[] {"Job 6 done"}, Bodies("-Path $args[0] -UniqueBody -ExecutionContext ctxA", contexts));
 		}
 
 		private static int FreePort()

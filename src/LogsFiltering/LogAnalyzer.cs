@@ -182,14 +182,13 @@ namespace Enterprise.Automation.LogsFiltering
         private IEnumerable<LogEntry> FilterEntries(string text, string fileName)
         {
             // IsBodyUnique changes state, so it must stay after the stateless checks. Otherwise
-            // bodies dropped by a later filter would still count as seen. Execution context is
-            // checked after it, so a body first seen in another context is still marked as seen.
+            // bodies dropped by a later filter would still count as seen.
             return _logEntryParser.Parse(text, fileName)
                                   .Where(entry => IsComponentSelected(entry)
                                              && IsBodySelected(entry)
                                              && IsSeveritySelected(entry)
-                                             && IsBodyUnique(entry)
-                                             && IsExecutionContextSelected(entry));
+                                             && IsExecutionContextSelected(entry)
+                                             && IsBodyUnique(entry));
         }
 
         private bool IsExecutionContextSelected(LogEntry entry)
@@ -327,15 +326,13 @@ namespace Enterprise.Automation.LogsFiltering
             int component = Convert.ToInt32(match.Groups["component"].Value.Parse<TLogComponent>());
             var severity = match.Groups["severity"].Value.Parse<EventSeverity>();
 
-            // An entry runs until the next header starts, and the last one runs to the end of the
-            // text.
-            int endIndex = index + 1 < matches.Length ? matches[index + 1].Index : text.Length;
-            // The trailing "- 1" drops the single character before the next header, normally '\n'.
-            // With CRLF text, a '\r' is left at the end.
-            string completeEntry = text.Substring(match.Index, endIndex - match.Index - 1);
+            // An entry runs until the '\n' before the next header, and the last one runs to the end
+            // of the text, less one trailing '\n'. With CRLF text, a '\r' is left at the end.
+            int endIndex = index + 1 < matches.Length ? matches[index + 1].Index - 1 : text.Length - (text.EndsWith("\n") ? 1 : 0);
+            string completeEntry = text.Substring(match.Index, endIndex - match.Index);
 
             int startIndex = match.Groups["body"].Index;
-            string body = text.Substring(startIndex, endIndex - startIndex - 1);
+            string body = text.Substring(startIndex, endIndex - startIndex);
             return new LogEntry(itemDateTime, executionContext, threadId, severity, component, body, completeEntry, fileName);
         }
     }
