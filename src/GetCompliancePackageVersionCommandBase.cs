@@ -4,7 +4,7 @@ namespace Enterprise.Automation
 {
 	using System.Management.Automation;
 
-	 public abstract class GetCompliancePackageVersionCommandBase : CommandBase
+	public abstract class GetCompliancePackageVersionCommandBase : CommandBase
 	{
 		private IComplianceInformationProvider _complianceInformationProvider;
 

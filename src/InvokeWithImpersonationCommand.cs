@@ -1,7 +1,6 @@
 using System;
 using System.Management.Automation;
 using System.Net;
-using Enterprise.Common;
 using Enterprise.Common.Helpers.Win32;
 using Enterprise.Common.Localizing;
 
