@@ -68,10 +68,10 @@ namespace Enterprise.Automation.AdvancedProtection
             {
                 // Every line is read eagerly while the stream is still open. Making it lazy would
                 // read from a disposed stream.
-                var items = new CsvParser(null, true).Parse(loggingStream)
-                                           .Where(MatchFilter)
-                                           .Select(CreateCsvLogEntry);
-                return items.ToArray();
+                return new CsvParser(null, true).Parse(loggingStream)
+                                                .Where(MatchFilter)
+                                                .Select(CreateCsvLogEntry)
+                                                .ToArray();
             }
         }
 
